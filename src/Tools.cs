@@ -75,8 +75,8 @@ namespace RemoteWorkspaceBridge
             {
                 case "list_targets": return Send(config, HttpMethod.Get, "bridge/targets", null, cancellation);
                 case "run_command": return RunCommand(config, arguments, cancellation);
-                case "get_job": return Send(config, HttpMethod.Get, JobPath(arguments), null, cancellation);
-                case "cancel_job": return Send(config, HttpMethod.Post, JobPath(arguments) + "/cancel", null, cancellation);
+                case "get_job": return Send(config, HttpMethod.Get, JobPath(Arg(arguments, "job_id", true)), null, cancellation);
+                case "cancel_job": return Send(config, HttpMethod.Post, JobPath(Arg(arguments, "job_id", true)) + "/cancel", null, cancellation);
                 case "upload_file": return Upload(config, arguments, cancellation);
                 case "download_file": return Download(config, arguments, cancellation);
                 default: throw new ArgumentException("未知工具。");
@@ -101,9 +101,9 @@ namespace RemoteWorkspaceBridge
             return text;
         }
 
-        private static string JobPath(Dictionary<string, object> arguments)
+        private static string JobPath(string jobId)
         {
-            return "bridge/jobs/" + Uri.EscapeDataString(Arg(arguments, "job_id", true));
+            return "bridge/jobs/" + Uri.EscapeDataString(jobId);
         }
 
         private static object RunCommand(BridgeConfig config, Dictionary<string, object> arguments, CancellationToken cancellation)
@@ -121,7 +121,7 @@ namespace RemoteWorkspaceBridge
             {
                 cancellation.WaitHandle.WaitOne(250);
                 cancellation.ThrowIfCancellationRequested();
-                job = Send(config, HttpMethod.Get, "bridge/jobs/" + Uri.EscapeDataString(Json.String(job, "job_id", "")), null, cancellation);
+                job = Send(config, HttpMethod.Get, JobPath(Json.String(job, "job_id", "")), null, cancellation);
             }
             job["idempotency_key"] = key;
             return job;
