@@ -197,7 +197,7 @@ namespace RemoteWorkspaceBridge
             if (value.Config != null) server.Text = value.Config.ServerUrl;
             // An update state with an empty installed version reports that the program needs
             // repair.
-            versionLabel.Text = "安装包版本 0.5.0 · " + (value.Mode == SetupMode.Update ? "已安装 " + (String.IsNullOrEmpty(value.InstalledVersion) ? "程序待修复" : value.InstalledVersion) : value.Mode == SetupMode.FirstPairing ? "首次绑定" : "绑定需要检查");
+            versionLabel.Text = "安装包版本 " + Platform.Version + " · " + (value.Mode == SetupMode.Update ? "已安装 " + (String.IsNullOrEmpty(value.InstalledVersion) ? "程序待修复" : value.InstalledVersion) : value.Mode == SetupMode.FirstPairing ? "首次绑定" : "绑定需要检查");
             ShowStatus(value.Detail, value.Mode == SetupMode.RepairRequired);
             // Passes the current busy flag so controls refresh without changing it.
             SetBusy(busy);
