@@ -112,10 +112,9 @@ public static class Platform {
     var bytes=Encoding.UTF8.GetBytes(Json.Serialize(config));
     byte[] protectedData;
     try{protectedData=ProtectedData.Protect(bytes,Entropy,DataProtectionScope.CurrentUser);}finally{Array.Clear(bytes,0,bytes.Length);}
-    string path=System.IO.Path.Combine(StateRoot,"config.dat");
     // The temp file sits in the same directory so Replace or Move stays on one volume. The random
     // name with CreateNew never overwrites another file.
-    string tmp=path+"."+Guid.NewGuid().ToString("N")+".tmp";
+    string tmp=ConfigPath+"."+Guid.NewGuid().ToString("N")+".tmp";
     try{
       using(var stream=new System.IO.FileStream(tmp,System.IO.FileMode.CreateNew,System.IO.FileAccess.Write,System.IO.FileShare.None)){
         // The data is forced to disk before the swap, so a crash never leaves a half-written
@@ -123,7 +122,7 @@ public static class Platform {
         stream.Write(protectedData,0,protectedData.Length); stream.Flush(true);
       }
       // Replace needs an existing target and Move needs a missing one.
-      if(System.IO.File.Exists(path)) System.IO.File.Replace(tmp,path,null); else System.IO.File.Move(tmp,path);
+      if(System.IO.File.Exists(ConfigPath)) System.IO.File.Replace(tmp,ConfigPath,null); else System.IO.File.Move(tmp,ConfigPath);
     }finally{if(System.IO.File.Exists(tmp))System.IO.File.Delete(tmp);}
   }
   public static void InstallBinary() {
