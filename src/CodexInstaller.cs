@@ -91,7 +91,7 @@ namespace RemoteWorkspaceBridge
 
             // A zero exit means an entry with this name exists. It counts as installed only when
             // IsOurServer confirms it; otherwise it is left untouched.
-            CommandResult listed = Run(cli, "mcp get remote_workspace --json");
+            CommandResult listed = Run(cli, "mcp get " + ServerName + " --json");
             if (listed.ExitCode == 0)
             {
                 if (IsOurServer(listed))
@@ -132,7 +132,7 @@ namespace RemoteWorkspaceBridge
                     "Codex 配置在安装期间发生变化，已停止以避免覆盖。请稍后重试。");
             }
 
-            CommandResult added = Run(cli, "mcp add remote_workspace -- " + Quote(
+            CommandResult added = Run(cli, "mcp add " + ServerName + " -- " + Quote(
                 Platform.ExecutablePath) + " stdio");
             if (added.ExitCode != 0)
             {
@@ -141,7 +141,7 @@ namespace RemoteWorkspaceBridge
             }
             // The add may have been applied even if this check fails, so the message says not to
             // overwrite again.
-            CommandResult verify = Run(cli, "mcp get remote_workspace --json");
+            CommandResult verify = Run(cli, "mcp get " + ServerName + " --json");
             if (verify.ExitCode != 0 || !IsOurServer(verify))
             {
                 throw new InvalidOperationException(
