@@ -181,7 +181,7 @@ namespace RemoteWorkspaceBridge
             // Install applies only to an existing binding and is held back during a rebind.
             pairButton.Enabled = !value && (update || registration); installButton.Enabled = !value && update && !rebindMode;
             server.ReadOnly = !registration; server.Enabled = !value;
-            pairing.Visible = pairingLabel.Visible = registration; pairing.Enabled = value ? false : registration;
+            pairing.Visible = pairingLabel.Visible = registration; pairing.Enabled = !value && registration;
             recoveryButton.Visible = setupState != null && setupState.Mode != SetupMode.FirstPairing;
             recoveryButton.Enabled = !value; recoveryButton.Text = rebindMode ? "取消重新配对" : "重新配对…";
             UseWaitCursor = value;
