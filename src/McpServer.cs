@@ -29,7 +29,7 @@ namespace RemoteWorkspaceBridge
         /// <summary>
         /// Takes alternating keys and values: D("a",1,"b",2) gives {a:1,b:2}.
         /// </summary>
-        private static Dictionary<string, object> D(params object[] a)
+        internal static Dictionary<string, object> D(params object[] a)
         { var d = new Dictionary<string, object>(); for (int i=0;i<a.Length;i+=2) d[(string)a[i]] = a[i+1]; return d; }
         public static int Run(BridgeConfig config, TextReader input, TextWriter output) { return new McpServer(config, input, output).Loop(); }
         /// <summary>

@@ -64,7 +64,7 @@ namespace RemoteWorkspaceBridge
                 throw new ArgumentException("服务器地址必须是完整的 http:// 或 https:// 网址。");
             }
             string machineId = Platform.MachineId();
-            Dictionary<string, object> binding = RelayClient.Send(address, null, HttpMethod.Post, "bridge/pair", RelayClient.D("code", code, "machine_id", machineId), CancellationToken.None);
+            Dictionary<string, object> binding = RelayClient.Send(address, null, HttpMethod.Post, "bridge/pair", new { code, machine_id = machineId }, CancellationToken.None);
             var config = new BridgeConfig { ServerUrl = address, DeviceId = Json.String(binding, "device_id", null), Token = Json.String(binding, "token", null), MachineId = machineId };
             // The old config is copied beside itself before the new binding replaces it.
             if (rebind && Platform.ExistsChecked(Platform.ConfigPath))
@@ -97,12 +97,6 @@ namespace RemoteWorkspaceBridge
     public static class RelayClient
     {
         private static readonly HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
-
-        /// <summary>
-        /// Takes alternating keys and values: D("a",1,"b",2) gives {a:1,b:2}.
-        /// </summary>
-        internal static Dictionary<string, object> D(params object[] a)
-        { var d = new Dictionary<string, object>(); for (int i=0;i<a.Length;i+=2) d[(string)a[i]] = a[i+1]; return d; }
 
         /// <summary>
         /// Sends body as JSON to the path under serverUrl, with the token when there is one, and

@@ -48,7 +48,7 @@ namespace RemoteWorkspaceBridge
 
         private static Dictionary<string, object> Tool(string name, string description, Dictionary<string, object> inputSchema)
         {
-            return RelayClient.D("name", name, "description", description, "inputSchema", inputSchema);
+            return McpServer.D("name", name, "description", description, "inputSchema", inputSchema);
         }
 
         /// <summary>
@@ -62,10 +62,10 @@ namespace RemoteWorkspaceBridge
             for (int i = 0; i < fields.Length; i += 2)
             {
                 string name = fields[i].TrimEnd('?');
-                properties[name] = RelayClient.D("type", "string", "description", fields[i + 1]);
+                properties[name] = McpServer.D("type", "string", "description", fields[i + 1]);
                 if (name == fields[i]) required.Add(name);
             }
-            return RelayClient.D("type", "object", "properties", properties, "required", required.ToArray());
+            return McpServer.D("type", "object", "properties", properties, "required", required.ToArray());
         }
 
         public static object Call(BridgeConfig config, string name, Dictionary<string, object> arguments, CancellationToken cancellation)
@@ -109,7 +109,7 @@ namespace RemoteWorkspaceBridge
         private static object RunCommand(BridgeConfig config, Dictionary<string, object> arguments, CancellationToken cancellation)
         {
             string key = Arg(arguments, "idempotency_key", false) ?? Guid.NewGuid().ToString("N");
-            var submission = RelayClient.D("target_id", Arg(arguments, "target_id", true), "command", Arg(arguments, "command", true), "cwd", Arg(arguments, "cwd", false), "idempotency_key", key);
+            var submission = McpServer.D("target_id", Arg(arguments, "target_id", true), "command", Arg(arguments, "command", true), "cwd", Arg(arguments, "cwd", false), "idempotency_key", key);
             Dictionary<string, object> job;
             try { job = Send(config, HttpMethod.Post, "bridge/jobs", submission, cancellation); }
             catch (Exception error) when (error is HttpRequestException || error is TimeoutException || (error is RelayException && ((RelayException)error).StatusCode >= 500))
@@ -146,13 +146,13 @@ namespace RemoteWorkspaceBridge
                 if (stream.Length > MaxFileBytes) throw new InvalidOperationException("文件超过 12 MiB，无法通过桥传输。");
                 stream.CopyTo(content);
             }
-            return Send(config, HttpMethod.Post, "bridge/files/upload", RelayClient.D("target_id", target, "remote_path", remote, "content_base64", Convert.ToBase64String(content.ToArray()), "idempotency_key", key), cancellation);
+            return Send(config, HttpMethod.Post, "bridge/files/upload", McpServer.D("target_id", target, "remote_path", remote, "content_base64", Convert.ToBase64String(content.ToArray()), "idempotency_key", key), cancellation);
         }
 
         private static object Download(BridgeConfig config, Dictionary<string, object> arguments, CancellationToken cancellation)
         {
             string target = Arg(arguments, "target_id", true), remote = Arg(arguments, "remote_path", true), requested = Arg(arguments, "local_path", true);
-            var file = Send(config, HttpMethod.Post, "bridge/files/download", RelayClient.D("target_id", target, "remote_path", remote), cancellation);
+            var file = Send(config, HttpMethod.Post, "bridge/files/download", McpServer.D("target_id", target, "remote_path", remote), cancellation);
             byte[] content = Convert.FromBase64String(Json.String(file, "content_base64", ""));
             string local = FileGuard.Resolve(requested, true);
             // Opened without truncation, so a file that VerifyHandle refuses is left as it was.
@@ -163,7 +163,7 @@ namespace RemoteWorkspaceBridge
                 stream.Write(content, 0, content.Length);
                 stream.Flush(true);
             }
-            return RelayClient.D("target_id", target, "remote_path", remote, "local_path", local, "size", content.Length);
+            return McpServer.D("target_id", target, "remote_path", remote, "local_path", local, "size", content.Length);
         }
     }
 }
